@@ -49,7 +49,7 @@ namespace httpserv
 			
 			port = (ushort)8081;
 
-			string execPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+			string execPath = Util.AppPath.getAppPath();
 			
 			XmlTextReader textReader = new XmlTextReader(execPath + "/res/config.xml");
 			textReader.XmlResolver = null;
@@ -124,7 +124,7 @@ namespace httpserv
 			return false;
 		}
 
-		public void WriteToEventLog(int code, string message, bool important)
+		public void WriteToEventLog(int code, string message, bool important = false)
 		{
 		}
 

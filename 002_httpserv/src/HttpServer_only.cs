@@ -748,7 +748,7 @@ namespace httpserv
 					// readParams will also use %XX to decode the params
 					readParams(strEncodedGetParams, getParams);
 				}
-                Uri u = new Uri(this.requestedPath);
+                Uri u = new Uri("http://localhost" + this.requestedPath);
                 this.requestedPath = u.LocalPath;
 
 			}

@@ -28,7 +28,7 @@ namespace FileSystemService
 
             if (!logged)
             {
-                ErrorResponse response = new ErrorResponse(Request, Response.ResponseType.TEMPORARY_REDIRECT);
+                ErrorResponse response = new ErrorResponse(Request, Response.ResponseType.MOVED_TEMPORARILY);
                 response.newLocation = "/authent/";
                 if (Request.ContentLength != 0) //if a file is to be uploaded the connection must be closed or else the next request to be processed will be the binary data of the previous file uploaded
                     response.mustCloseConnection = true;
@@ -66,7 +66,7 @@ namespace FileSystemService
                     try
                     {
                         data.ReadMultipartBody(Request.ContentType, Request.ContentLength, Request.networkStream);
-                        Response r = new ErrorResponse(Request, Response.ResponseType.TEMPORARY_REDIRECT);
+                        Response r = new ErrorResponse(Request, Response.ResponseType.MOVED_TEMPORARILY);
                         //the upload might have changed the name of the requested dir/file
                         //i.e. if the file name as %20, SIS  uploaded to /test/a%20file.txt
                         //it will be readable with /test/a file.txt
@@ -75,14 +75,14 @@ namespace FileSystemService
                     }
                     catch (Exception e)
                     {
-                        ErrorResponse er = new ErrorResponse(Request, Response.ResponseType.INTERNAL_ERROR);
+                        ErrorResponse er = new ErrorResponse(Request, Response.ResponseType.INTERNAL_SERVER_ERROR);
                         er.message = e.ToString();
                         return this.sendResponse(er);
                     }
                 }
                 else
                 {
-                    Response r = new ErrorResponse(Request, Response.ResponseType.TEMPORARY_REDIRECT);
+                    Response r = new ErrorResponse(Request, Response.ResponseType.MOVED_TEMPORARILY);
                     r.newLocation = "/";
 
                     return this.sendResponse(r);
@@ -92,7 +92,7 @@ namespace FileSystemService
             {
                 if (sLogicalPath == null)
                 {
-                    Response r = new ErrorResponse(Request, Response.ResponseType.TEMPORARY_REDIRECT);
+                    Response r = new ErrorResponse(Request, Response.ResponseType.MOVED_TEMPORARILY);
                     r.newLocation = Request.sRequestedPath + "/";
                     return this.sendResponse(r);
                 }
@@ -135,26 +135,26 @@ namespace FileSystemService
                             String newpath = sLogicalPath + CheckItemName(Request.AllParams["itemname"]);
                             if (path != newpath)
                             {
-                                System.IO.File.Move(path, newpath);
+                                System.IO.Directory.Move(path, newpath);
                             }
                         }
 
                         if (sConfirm == "true")
                         {
-                            Response errorResp = new ErrorResponse(Request, Response.ResponseType.TEMPORARY_REDIRECT);
+                            Response errorResp = new ErrorResponse(Request, Response.ResponseType.MOVED_TEMPORARILY);
                             errorResp.newLocation = HtmlPage.UriEncode(Request.sRequestedPath);
                             return this.sendResponse(errorResp);
                         }
                     }
                     catch (Exception e)
                     {
-                        ErrorResponse er = new ErrorResponse(Request, Response.ResponseType.INTERNAL_ERROR);
+                        ErrorResponse er = new ErrorResponse(Request, Response.ResponseType.INTERNAL_SERVER_ERROR);
                         er.message = e.ToString();
                         return this.sendResponse(er);
                     }
                 }
 
-                if (System.IO.File.Exists(sLogicalPath))
+                if (System.IO.File.Exists(sLogicalPath.TrimEnd('\\')))
                 {
                     System.IO.FileInfo info_file = new System.IO.FileInfo(sLogicalPath.TrimEnd('\\'));
                     String sPath = info_file.FullName;
@@ -198,7 +198,7 @@ namespace FileSystemService
                     }
                     else
                     {
-                        Response errorResp = new ErrorResponse(Request, Response.ResponseType.PERMANENT_REDIRECT);
+                        Response errorResp = new ErrorResponse(Request, Response.ResponseType.MOVED_PERMANENTLY);
                         errorResp.newLocation = HtmlPage.UriEncode(Request.sRequestedPath) + '/';
                         return this.sendResponse(errorResp);
                     }

@@ -225,7 +225,7 @@ namespace FileSystemService
                             // The 3D gallery needs Internet Explorer with .NET 3.5 or later, otherwise we stay with "pictures"
                             if (request.SUserAgent != null && (request.SUserAgent.IndexOf(".NET CLR 3.5") != -1 || request.SUserAgent.IndexOf(".NET CLR 4") != -1) && request.SUserAgent.IndexOf("MSIE")!=-1)
                             {
-                                Response resp = new ErrorResponse(request, Response.ResponseType.Temporary);
+                                Response resp = new ErrorResponse(request, Response.ResponseType.MOVED_TEMPORARILY);
                                 resp.newLocation = "/3DGallery.xbap?path=" + HtmlPage.UriEncode(sLogicalPath.TrimStart('/'));
                                 resp.mustCloseConnection = true;
                                 return resp.Send();
@@ -289,7 +289,7 @@ namespace FileSystemService
                 {
                     foreach (String file in files)
                     {
-                        if (file.ToLower().EndsWith("\\folder.jpg"))
+                        if (Path.GetFileName(file).ToLower() == "folder.jpg")
                         {
                             iconIsSet = true;
                             break;
@@ -400,7 +400,7 @@ namespace FileSystemService
                     {
                         foreach (string folder in folders)
                         {
-                            String folderName = folder.Remove(0, sPhysicalPath.Length);
+                            String folderName = Path.GetFileName(folder);
                             SendData("\n<tr>");
                             String encodedPath = HtmlPage.UriEncode(folderName);
                             if (request.AllParams["mode"] == "delete")
@@ -421,7 +421,7 @@ namespace FileSystemService
                         }
                         foreach (string file in files)
                         {
-                            String fileName = file.Remove(0, sPhysicalPath.Length);
+                            String fileName = Path.GetFileName(file);
                             string ext = getFileExt(fileName);
                             SendData("\n<tr>");
 
@@ -452,7 +452,7 @@ namespace FileSystemService
                         SendData("<table class=\"pictureThumbnail\">");
                         foreach (string file in files)
                         {
-                            String fileName = file.Remove(0, sPhysicalPath.Length);
+                            String fileName = Path.GetFileName(file);
                             string ext = getFileExt(fileName);
                             if (FileTypes.GetMimeType(ext).StartsWith("image/"))
                             {
@@ -476,7 +476,7 @@ namespace FileSystemService
                         bool otherFileFound = false;
                         foreach (string file in files)
                         {
-                            String fileName = file.Remove(0, sPhysicalPath.Length);
+                            String fileName = Path.GetFileName(file);
                             string ext = getFileExt(fileName);
                             if (!FileTypes.GetMimeType(ext).StartsWith("image/"))
                             {
@@ -509,7 +509,7 @@ namespace FileSystemService
 
                         foreach (string file in files)
                         {
-                            String fileName = file.Remove(0, sPhysicalPath.Length);
+                            String fileName = Path.GetFileName(file);
                             string ext = getFileExt(fileName);
                             if (FileTypes.GetMimeType(ext).StartsWith("audio/"))
                             {
@@ -523,7 +523,7 @@ namespace FileSystemService
                         otherFileFound = false;
                         foreach (string file in files)
                         {
-                            String fileName = file.Remove(0, sPhysicalPath.Length);
+                            String fileName = Path.GetFileName(file);
                             string ext = getFileExt(fileName);
                             if (!FileTypes.GetMimeType(ext).StartsWith("audio/"))
                             {
@@ -574,7 +574,7 @@ namespace FileSystemService
                     SendData("<br><h3>" + HtmlPage.HtmlEncode(Languages.getText("folders")) + " :</h3>");
                 }
 
-                String folderName = folder.Remove(0, sPhysicalPath.Length);
+                String folderName = Path.GetFileName(folder);
                 String toolTip = null;
 
                 if (folderName.Length > 16)

@@ -28,6 +28,7 @@ namespace FileSystemService
             CSIDL_WINDOWS = 36,
         }
 
+        [StructLayout(LayoutKind.Sequential)]
         public class SYSTEM_POWER_STATUS_EX2
         {
             public byte ACLineStatus;               // AC line status

@@ -107,7 +107,7 @@ namespace FileSystemService
                         else
                         {
                             Marshal.ReleaseComObject(image);
-                            fs = System.IO.File.Open(sFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                            fs = System.IO.File.Open(sFilePath.TrimEnd('\\'), System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                         }
 
                         fs.Position = 0;
@@ -151,7 +151,7 @@ namespace FileSystemService
             }
             if (exception == null)
                 exception = "";
-            error = new ErrorResponse(request, Response.ResponseType.INTERNAL_ERROR);
+            error = new ErrorResponse(request, Response.ResponseType.INTERNAL_SERVER_ERROR);
             (error as ErrorResponse).message = exception;
             error.Send();
             return false;

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System;
-using Microsoft.WindowsMobile.Status;
 
 namespace RemoteAccess2
 {
