@@ -124,6 +124,7 @@ namespace RemoteAccess2
                             this.downloadFile(str6, this.filename);
                             this.update = true;
                         }
+                        this.t = null; // closing must not abort this thread, whose abort handler would clear update
                         this.Invoke(new noParam(delegate {
                             this.Close();
                         }));

@@ -1,0 +1,42 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+using RemoteAccess2;
+using Xunit;
+
+namespace Tests
+{
+	// The program as Program.Main runs it: MainWindow in its own message loop, this machine allowed
+	public class RunningProgram
+	{
+		public MainWindow window;
+		public Thread ui;
+
+		public RunningProgram()
+		{
+			Environment.CurrentDirectory = Util.AppPath.getAppPath();
+			ManualResetEvent loaded = new ManualResetEvent(false);
+			ui = new Thread(delegate() {
+				window = new MainWindow();
+				window.Load += delegate { loaded.Set(); };
+				Application.Run(window);
+			});
+			ui.IsBackground = true;
+			ui.Start();
+			Assert.True(loaded.WaitOne(20000));
+			MainWindow.server.authorizedIPs.Add("127.0.0.1");
+			Http.WaitListening(true);
+		}
+
+		public object Invoke(Delegate method)
+		{
+			return window.Invoke(method);
+		}
+
+		public void Exit()
+		{
+			if (ui.IsAlive) window.Invoke(new MethodInvoker(MainWindow.exit));
+			Assert.True(ui.Join(10000));
+		}
+	}
+}
