@@ -42,6 +42,9 @@ namespace _3DGallery
 
 		private ResourceManager rm;
 
+		// The turn of the plane: the Storyboard x:Key="sb" in the Viewport3D's resources
+		private Storyboard sb { get { return (Storyboard) vp.Resources["sb"]; } }
+
 		private ImageLoader imgLoader;
 		public string authority;
 		public string path;
