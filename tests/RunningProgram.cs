@@ -24,6 +24,8 @@ namespace Tests
 			ui.IsBackground = true;
 			ui.Start();
 			Assert.True(loaded.WaitOne(20000));
+			// Mono's message loop settles after the window shows
+			Thread.Sleep(300);
 			MainWindow.server.authorizedIPs.Add("127.0.0.1");
 			Http.WaitListening(true);
 		}

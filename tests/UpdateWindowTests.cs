@@ -58,12 +58,13 @@ namespace Tests
 			ui.IsBackground = true;
 			ui.Start();
 			Assert.True(loaded.WaitOne(20000));
+			Thread.Sleep(300);
 			window.Invoke(new MethodInvoker(((Button)Find("btnCheckNow")).PerformClick));
 		}
 
 		Control Find(string name)
 		{
-			return window.Controls.Find(name, false)[0];
+			return (Control)window.Invoke(new Func<Control>(delegate { return window.Controls.Find(name, false)[0]; }));
 		}
 
 		// Waits for the status text, then gives its color
@@ -82,7 +83,7 @@ namespace Tests
 		}
 
 		// Answers the message box that the window shows, as the phone's user would
-		static void Answer(string buttonText)
+		void Answer(string buttonText)
 		{
 			for (int i = 0; i < 100; i++)
 			{
@@ -107,7 +108,7 @@ namespace Tests
 				}
 				Thread.Sleep(100);
 			}
-			throw new TimeoutException("no message box with " + buttonText);
+			throw new TimeoutException("no message box with " + buttonText + ", status: " + Find("lbStatus").Text);
 		}
 
 		bool Enabled(string name)
