@@ -15,19 +15,27 @@ namespace Tests
 		public RunningProgram()
 		{
 			Environment.CurrentDirectory = Util.AppPath.getAppPath();
+			window = Show(delegate { return new MainWindow(); }, out ui);
+			MainWindow.server.authorizedIPs.Add("127.0.0.1");
+			Http.WaitListening(true);
+		}
+
+		// Runs a window in its own message loop, as Program.Main does, and waits until it shows
+		public static T Show<T>(Func<T> create, out Thread ui) where T : Form
+		{
+			T shown = null;
 			ManualResetEvent loaded = new ManualResetEvent(false);
 			ui = new Thread(delegate() {
-				window = new MainWindow();
-				window.Load += delegate { loaded.Set(); };
-				Application.Run(window);
+				shown = create();
+				shown.Load += delegate { loaded.Set(); };
+				Application.Run(shown);
 			});
 			ui.IsBackground = true;
 			ui.Start();
 			Assert.True(loaded.WaitOne(20000));
 			// Mono's message loop settles after the window shows
 			Thread.Sleep(300);
-			MainWindow.server.authorizedIPs.Add("127.0.0.1");
-			Http.WaitListening(true);
+			return shown;
 		}
 
 		public object Invoke(Delegate method)

@@ -49,16 +49,7 @@ namespace Tests
 
 		void CheckNow()
 		{
-			ManualResetEvent loaded = new ManualResetEvent(false);
-			ui = new Thread(delegate() {
-				window = new UpdateWindow();
-				window.Load += delegate { loaded.Set(); };
-				Application.Run(window);
-			});
-			ui.IsBackground = true;
-			ui.Start();
-			Assert.True(loaded.WaitOne(20000));
-			Thread.Sleep(300);
+			window = RunningProgram.Show(delegate { return new UpdateWindow(); }, out ui);
 			window.Invoke(new MethodInvoker(((Button)Find("btnCheckNow")).PerformClick));
 		}
 
