@@ -72,6 +72,29 @@ namespace Tests
 		}
 
 		[Fact]
+		public void PreventSleepFromTheWebPageKeepsThePhoneAwakeAtOnce()
+		{
+			program = new RunningProgram();
+			try
+			{
+				Assert.Equal(0u, DevicePower.devicePowerHandle);
+				Http.Get("/fs/?preventsleep=on", Http.Login("admin", "admin"));
+				// the page's log row goes out with its headers, before the link is read: a browser then asks for its stylesheet
+				Http.Get("/style2.css");
+				Thread.Sleep(500);
+				Assert.NotEqual(0u, DevicePower.devicePowerHandle);
+				program.Exit();
+				Assert.Equal(0u, DevicePower.devicePowerHandle);
+			}
+			finally
+			{
+				program.Exit();
+				Settings.preventSleep = false;
+				Settings.saveSettings();
+			}
+		}
+
+		[Fact]
 		public void ExitStopsTheServerAndEndsTheProgram()
 		{
 			program = new RunningProgram();

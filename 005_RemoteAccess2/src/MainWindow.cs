@@ -52,7 +52,13 @@ namespace RemoteAccess2
 			{
 				lbAddress.Text = Languages.getText("noconnection");
 			}
-			if (Settings.preventSleep)
+			keepAwake();
+		}
+
+		// A preventSleep turned on at start or from the web page keeps the phone awake until exit()
+		private static void keepAwake()
+		{
+			if (Settings.preventSleep && !unattended)
 			{
 				DevicePower.setUnattended(true);
 				unattended = true;
@@ -72,6 +78,7 @@ namespace RemoteAccess2
 		{
 			BeginInvoke(new HttpServer.dlgLogChanged(delegate(string l) {
 				logWindow.lbLog.Items.Add(new ListViewItem(l.Split('\t')));
+				keepAwake();
 			}), line);
 		}
 
