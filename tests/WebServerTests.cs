@@ -1,10 +1,19 @@
 using System;
+using System.IO;
+using System.Net.Sockets;
 using Xunit;
 
 namespace Tests
 {
 	public class WebServerTests : IClassFixture<ServerFixture>
 	{
+		ServerFixture fixture;
+
+		public WebServerTests(ServerFixture fixture)
+		{
+			this.fixture = fixture;
+		}
+
 		[Fact]
 		public void StaticPagesAreServedWithTheirTypeAndCacheAnswers()
 		{
@@ -21,6 +30,22 @@ namespace Tests
 			Answer notModified = Http.Get("/style2.css", null, "If-Modified-Since: " + css.Header("Last-Modified") + "\r\n");
 			Assert.Equal(304, notModified.Code);
 			Assert.Equal(200, Http.Get("/style2.css", null, "If-Modified-Since: Mon, 01 Jan 2001 00:00:00 GMT\r\n").Code);
+
+			// A client that starts a request and then sends nothing more is disconnected
+			using (TcpClient stalled = new TcpClient("127.0.0.1", Http.Port))
+			{
+				stalled.GetStream().WriteByte((byte)'G');
+				stalled.ReceiveTimeout = 15000;
+				DateTime start = DateTime.Now;
+				try
+				{
+					Assert.Equal(-1, stalled.GetStream().ReadByte());
+				}
+				catch (IOException)
+				{
+				}
+				Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(14));
+			}
 		}
 
 		[Fact]
@@ -42,6 +67,8 @@ namespace Tests
 			Assert.Equal("/authent/", withoutSession.Header("Location"));
 			Assert.Equal("/authent/", Http.Get("/regedit/", "unknownsession").Header("Location"));
 			Assert.Equal(200, Http.Get("/regedit/", Http.Login("guest", "guest")).Code);
+			Assert.True(fixture.Server.users.getUserByName("admin").hasAuthorization("fs"));
+			Assert.True(fixture.Server.users.getUserByName("admin").hasAuthorization("regedit"));
 		}
 	}
 }

@@ -164,8 +164,8 @@ namespace httpserv
 					try
 					{
 						Thread t = threads[0];
-						t.Abort();
 						threads.Remove(t);
+						t.Abort();
 					}
 					catch (Exception)
 					{ }

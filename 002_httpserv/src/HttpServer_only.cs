@@ -25,6 +25,7 @@ namespace httpserv
    
 
 		static int RECEIVE_TIMEOUT = 5000;
+		System.Threading.Timer tReceive = null;
 		public HttpServerWorker(HttpServer parent, TcpClient cltSocket)
 		{
 			this.cltSocket = cltSocket;
@@ -76,6 +77,7 @@ namespace httpserv
 			if (! ServerInstance.isAuthorizedIp(cltIP))
 			{
 				cltSocket.Close();
+				ServerInstance.threads.Remove(t);
 				return;
 			}
 
@@ -101,7 +103,7 @@ namespace httpserv
 						int chr, state = 0;
 
 						PendingTimeOut cdReceive = new PendingTimeOut(Thread.CurrentThread);
-						System.Threading.Timer tReceive = new System.Threading.Timer(TimerTimeOut, cdReceive, RECEIVE_TIMEOUT, Timeout.Infinite);
+						tReceive = new System.Threading.Timer(TimerTimeOut, cdReceive, RECEIVE_TIMEOUT, RECEIVE_TIMEOUT);
 
 						while (state != 4)
 						{
@@ -162,6 +164,7 @@ namespace httpserv
 			}
 			finally
 			{
+				if (tReceive != null) tReceive.Dispose();
 				closeConnection();
                 ServerInstance.WriteToEventLog(-1, "Connection closed (CLOSE)");
 				ServerInstance.threads.Remove(t);
@@ -426,9 +429,10 @@ namespace httpserv
 					}
 				}
 			}
-
+			sr.Close();
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		public static string getText(string id)
 		{
 			id = id.ToUpper();
@@ -465,7 +469,7 @@ namespace httpserv.Utils
         private static string[] months =   { "Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec" };
 		public static string Get(DateTime t)
 		{
-            return weekDays[(int)t.DayOfWeek] + ", " + t.ToString("dd ") + months[t.Month - 1] + t.ToString(" yyyy HH:mm:ss") + " GMT";
+            return weekDays[(int)t.DayOfWeek] + ", " + t.ToString("dd ", System.Globalization.CultureInfo.InvariantCulture) + months[t.Month - 1] + t.ToString(" yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + " GMT";
 		}
 	}
 }
@@ -845,7 +849,7 @@ namespace httpserv
 
 
 			// If the client posted some content
-			if (this.nContentLength != 0 && this.ContentType == "application/x-www-form-urlencoded")
+			if (this.nContentLength != 0 && this.ContentType != null && this.ContentType.Split(';')[0].Trim() == "application/x-www-form-urlencoded")
 			{
                 // Read the rest of the content
                 HttpRequestContent hrc = new HttpRequestContent();
@@ -875,11 +879,11 @@ namespace httpserv
 				string[] onepair = eachOp.Split('=');
 				if(onepair.Length == 1)
 				{
-					parameters.Add(UrlDecode(onepair[0]), null);
+					parameters[UrlDecode(onepair[0])] = null;
 				}
 				else if(onepair.Length == 2)
 				{
-					parameters.Add(UrlDecode(onepair[0]), UrlDecode(onepair[1]));
+					parameters[UrlDecode(onepair[0])] = UrlDecode(onepair[1]);
 				}
 				else
 				{
@@ -975,7 +979,7 @@ namespace httpserv {
         }
 
         #region static initialize
-        static System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("<%=(?<name>.+)%>", System.Text.RegularExpressions.RegexOptions.Compiled);
+        static System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("<%=(?<name>.+?)%>", System.Text.RegularExpressions.RegexOptions.Compiled);
         private static string me_replacement(System.Text.RegularExpressions.Match m) {
             string key = m.Result("${name}");
             if (replacements.ContainsKey(key)) {

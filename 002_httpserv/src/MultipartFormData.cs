@@ -54,7 +54,7 @@ namespace httpserv
 				fs.Write(buffer, start, length);
 			}
 			
-			if (!isFile && ms.Length > MAX_MEMORY_LENGTH)
+			if (!isFile && !string.IsNullOrEmpty(originalFileName) && ms.Length > MAX_MEMORY_LENGTH)
 			{
 				isFile = true;
 				createFile();
@@ -123,7 +123,7 @@ namespace httpserv
 		private HttpRequest request;
 		private const int receiveBuffersSize = 32768;
 		
-		private Dictionary<string,Part> parts = new Dictionary<string, Part>();
+		private List<Part> parts = new List<Part>();
 		private string folder;
 		
 		public MultipartFormData(HttpRequest request, string folder) 
@@ -317,7 +317,7 @@ namespace httpserv
 											}
 											else if (i == s.Length -1)
 											{
-												parameters[nb] = s.Substring(lastIndex, i - lastIndex);
+												parameters[nb] = s.Substring(lastIndex, i + 1 - lastIndex);
 												nb++;
 												lastIndex = i+1;
 											}
@@ -382,7 +382,7 @@ namespace httpserv
 								}				
 							}
 							currentPart.close();
-							parts.Add(currentPart.name, currentPart);
+							parts.Add(currentPart);
 						}
 					}
 					lineMemoryStream.Close();
@@ -400,7 +400,7 @@ namespace httpserv
 			
 			if (!atEndTag) throw new Exception("Malformed multipart request");
 
-			foreach(Part p in parts.Values)
+			foreach(Part p in parts)
 			{
 				if (p.IsFile) p.rename();
 			}

@@ -57,7 +57,7 @@ namespace httpserv
 										}
 										textReader.MoveToElement();
 									}
-									while (textReader.ReadToDescendant("authorization"))
+									for (bool found = textReader.ReadToDescendant("authorization"); found; found = textReader.ReadToNextSibling("authorization"))
 									{
 										if (textReader.MoveToFirstAttribute())
 										{
