@@ -83,12 +83,14 @@ namespace Tests
 
 			File.WriteAllText(Path.Combine(folder, "song.mp3"), "");
 			File.WriteAllText(Path.Combine(folder, "tune.wma"), "");
+			File.WriteAllText(Path.Combine(folder, "it's.mp3"), "");
 			foreach (string image in new string[] { "big.jpg", "small.png", "third.png", "folder.jpg" })
 			{
 				File.Delete(Path.Combine(folder, image));
 			}
 			string chosen = Http.Get(url, sid).Text;
-			Assert.Contains("javascript:play('http://localhost/fs" + url.Substring(3) + "song.mp3?SID=" + sid + "');", chosen);
+			Assert.Contains("javascript:play('http://localhost/fs" + url.Substring(3).Replace("%", "\\u0025") + "song.mp3?SID=" + sid + "');", chosen);
+			Assert.Contains("it\\u0027s.mp3?SID=" + sid + "');", chosen);
 			Assert.Equal(404, Http.Get(url + "nothere/", sid).Code);
 		}
 
@@ -126,6 +128,9 @@ namespace Tests
 			Answer small = Http.Get(url + "small.png?w=128", sid);
 			Assert.Equal("image/png", small.Header("Content-Type"));
 			Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "small.png")), small.Body);
+
+			File.WriteAllText(Path.Combine(folder, "broken.jpg"), "not an image");
+			Assert.Equal(500, Http.Get(url + "broken.jpg?w=128", sid).Code);
 		}
 
 		[Fact]
@@ -140,6 +145,14 @@ namespace Tests
 			}
 			Assert.Equal("upload 0", File.ReadAllText(Path.Combine(folder, "up.txt")));
 			Assert.Equal("upload 1", File.ReadAllText(Path.Combine(folder, "up (2).txt")));
+
+			// A long text field beside two files of one multiple file input
+			string form = "--XyZ\r\nContent-Disposition: form-data; name=\"note\"\r\n\r\n" + new string('n', 20000)
+				+ "\r\n--XyZ\r\nContent-Disposition: form-data; name=\"sfile\"; filename=\"one.txt\"\r\n\r\n1"
+				+ "\r\n--XyZ\r\nContent-Disposition: form-data; name=\"sfile\"; filename=\"two.txt\"\r\n\r\n2\r\n--XyZ--\r\n";
+			Assert.Equal(302, Http.Send("POST", url + "?mode=upload", sid, "", "multipart/form-data; boundary=XyZ", Encoding.UTF8.GetBytes(form)).Code);
+			Assert.Equal("1", File.ReadAllText(Path.Combine(folder, "one.txt")));
+			Assert.Equal("2", File.ReadAllText(Path.Combine(folder, "two.txt")));
 		}
 
 		[Fact]

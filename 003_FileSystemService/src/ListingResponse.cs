@@ -285,7 +285,7 @@ namespace FileSystemService
                     html = Languages.getText("appname");
                 }
                 bool iconIsSet = false;
-                if (currentView == ViewTypes.music)
+                if (currentView == ViewTypes.music && files != null)
                 {
                     foreach (String file in files)
                     {
@@ -513,7 +513,7 @@ namespace FileSystemService
                             string ext = getFileExt(fileName);
                             if (FileTypes.GetMimeType(ext).StartsWith("audio/"))
                             {
-                                SendData("<a href=\"javascript:play('http://" + request.host + "/fs" + HtmlPage.UriEncode(sLogicalPath) + HtmlPage.UriEncode(fileName) + "?SID=" + cookie + "');\">");
+                                SendData("<a href=\"javascript:play('" + jsEncode("http://" + request.host + "/fs" + HtmlPage.UriEncode(sLogicalPath) + HtmlPage.UriEncode(fileName) + "?SID=" + cookie) + "');\">");
                                 htmlImage("/img/" + FileTypes.GetIcon(ext), 24, 24);
                                 SendData(HtmlPage.HtmlEncode(fileName) + "</a> - <a href=\"" + HtmlPage.UriEncode(fileName) + "?mode=download\" target=\"_blank\">"
                                     + Languages.getText("download") + "</a><br>");
@@ -757,7 +757,7 @@ namespace FileSystemService
             PlatformAPI.SYSTEM_POWER_STATUS_EX2 sps = new PlatformAPI.SYSTEM_POWER_STATUS_EX2();
             PlatformAPI.GetSystemPowerStatusEx2(sps, (uint)Marshal.SizeOf(sps), true);
             batteryLevel = sps.BatteryLifePercent;
-            if (batteryLevel != -1)
+            if (batteryLevel != 255)
             {
                 SendData("\n<br><br><h3>" + HtmlPage.HtmlEncode(Languages.getText("batterylevel")) + " :</h3>");
                 showProgressBar(batteryLevel);
@@ -775,6 +775,12 @@ namespace FileSystemService
         public void showProgressBar(int pct)
         {
             SendData("<div style=\"float:left;width:40px;font-size:12px;height:16px;\">" + pct + " % </div><div style=\"font-size:0px;background-repeat:repeat-x;float:left;display:inline;width:200px;height:16px;background-color:#FFEEDD;\"><div style=\"float:left;display:inline;background-color:orange;background-image:url('/img/gauge.png'); width:" + (pct * 2) + "px;height:16px;\"></div></div> ");
+        }
+
+        // a string literal of a script in a link: every character but letters, digits and / : . ? = _ - as \uXXXX
+        private static string jsEncode(string str)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(str, "[^A-Za-z0-9/:.?=_-]", delegate(System.Text.RegularExpressions.Match m) { return "\\u" + ((int)m.Value[0]).ToString("x4"); });
         }
 
         public string getFileExt(string filename)

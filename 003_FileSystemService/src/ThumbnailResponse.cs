@@ -135,6 +135,7 @@ namespace FileSystemService
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                     finally
                     {
