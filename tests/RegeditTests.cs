@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Xunit;
 
@@ -39,6 +40,10 @@ namespace Tests
 			Assert.Contains("href=\"/regedit/?key=HKEY_CURRENT_USER/" + keyName + "/child\"", page);
 			Assert.Contains("Bytes</a> = 01-AB", page);
 			Assert.Contains("Big</a> = 18446744073709551615", page);
+
+			string missing = Http.Get("/regedit/?key=HKEY_CURRENT_USER/" + keyName + "/nothere/deeper", sid).Text;
+			Assert.Contains("This key does not exist.", missing);
+			Assert.EndsWith("</html>", missing);
 		}
 
 		[Fact]
@@ -85,16 +90,22 @@ namespace Tests
 			string valueUrl = "/regedit/?mode=delete&action=delete&key=HKEY_CURRENT_USER/" + keyName + "&item=v&target=value";
 			string ask = Http.Get(valueUrl, sid).Text;
 			Assert.Contains("Delete this value?", ask);
-			Assert.Contains("&item=v&target=value&confirm=true\"", ask);
+			string yes = Regex.Match(ask, "href=\"([^\"]*&confirm=true[^\"]*)\"").Groups[1].Value;
+			Assert.Contains("&item=v&target=value&confirm=true&token=", yes);
 			Assert.Equal("x", Registry.CurrentUser.OpenSubKey(keyName).GetValue("v"));
 
-			Answer done = Http.Get(valueUrl + "&confirm=true", sid);
+			// A confirmation that the page did not give deletes nothing
+			Http.Get(valueUrl + "&confirm=true", sid);
+			Assert.Equal("x", Registry.CurrentUser.OpenSubKey(keyName).GetValue("v"));
+
+			Answer done = Http.Get("/regedit/" + yes, sid);
 			Assert.Equal("/regedit/?mode=delete&key=HKEY_CURRENT_USER/" + keyName, done.Header("Location"));
 			Assert.Null(Registry.CurrentUser.OpenSubKey(keyName).GetValue("v"));
 
 			string keyUrl = "/regedit/?mode=delete&action=delete&key=HKEY_CURRENT_USER/" + keyName + "&item=child&target=key";
-			Assert.Contains("Delete this key and all its subkeys?", Http.Get(keyUrl, sid).Text);
-			Http.Get(keyUrl + "&confirm=true", sid);
+			ask = Http.Get(keyUrl, sid).Text;
+			Assert.Contains("Delete this key and all its subkeys?", ask);
+			Http.Get("/regedit/" + Regex.Match(ask, "href=\"([^\"]*&confirm=true[^\"]*)\"").Groups[1].Value, sid);
 			Assert.Empty(Registry.CurrentUser.OpenSubKey(keyName).GetSubKeyNames());
 		}
 	}

@@ -75,6 +75,7 @@ namespace httpserv
 		public DateTime dtConnectionTime;
 		public string sid;
 		public string IP;
+		public string token = Guid.NewGuid().ToString("N");	// asked back by a confirmed delete in the registry editor
 		
 		public Session(string sid, string IP, User user)
 		{

@@ -28,9 +28,10 @@
                     SID = Request.GetParams["SID"];
                 }
 
+                httpserv.Session s = null;
                 if (SID!=null)
                 {
-                    httpserv.Session s = Request.ServerInstance.sessions.getSessionFromSID(SID, httpserv.Utils.ClientIP.getClientIP(Request.client));
+                    s = Request.ServerInstance.sessions.getSessionFromSID(SID, httpserv.Utils.ClientIP.getClientIP(Request.client));
                     if (s!=null)
                     {
                         bAuthorized = true;
@@ -39,7 +40,7 @@
 
                 if (!bAuthorized)
                 {
-                    ErrorResponse r = new ErrorResponse(Request, Response.ResponseType.MOVED_PERMANENTLY);
+                    ErrorResponse r = new ErrorResponse(Request, Response.ResponseType.MOVED_TEMPORARILY);
                     r.newLocation = "/authent/";
                     if (Request.ContentLength!=0)
                     {
@@ -57,7 +58,7 @@
                 {
                     try
                     {
-                        if (action=="delete" && confirm=="true")
+                        if (action=="delete" && confirm=="true" && Request.AllParams["token"]==s.token)
                         {
                             string item = Request.AllParams["item"];  // a key or a registry value name
 
@@ -87,6 +88,7 @@
                 }
 
                 RegeditResponse resp = new RegeditResponse(Request);
+                resp.token = s.token;
                 sendResponse(resp);
 
                 return true;
@@ -98,6 +100,7 @@
             private bool isDesktopIE6 = false;
             private List<HtmlPage.MenuItem> menu = new List<HtmlPage.MenuItem>();
             private string key;
+            public string token;    // the session's, asked back by a confirmed delete
 
             public RegeditResponse(HttpRequest req) : base(req)
             {
@@ -129,9 +132,11 @@
 
                 if (rk==null) return null;
 
-                for (int rkInd=1; rkInd<keyParts.Length; rkInd++)
+                for (int rkInd=1; rkInd<keyParts.Length && rk!=null; rkInd++)
                 {
+                    Microsoft.Win32.RegistryKey parent = rk;
                     rk = rk.OpenSubKey(keyParts[rkInd], true);
+                    if (rkInd>1) parent.Close();
                 }
                 return rk;
             }
@@ -209,7 +214,7 @@
                             "<h2>"+Languages.getText((bDelKey ? "deleteconfirmationkey" : "deleteconfirmationvalue"))+"</h2>" +
                             "<pre>"+HtmlPage.HtmlEncode(key+"/"+item)+"</pre>" +
                             "<a href=\"?mode=delete&action=delete&key="+HtmlPage.UriEncode(key)+"&item="+HtmlPage.UriEncode(item)+
-                            "&target="+(target!=null ? HtmlPage.UriEncode(target) : "")+"&confirm=true\">"+Languages.getText("yes")+"</a> | <a href=\"?key="+HtmlPage.UriEncode(key)+"&mode=delete\">"+
+                            "&target="+(target!=null ? HtmlPage.UriEncode(target) : "")+"&confirm=true&token="+token+"\">"+Languages.getText("yes")+"</a> | <a href=\"?key="+HtmlPage.UriEncode(key)+"&mode=delete\">"+
                             Languages.getText("no")+"</a></div>");
                     }
                 }else
@@ -224,6 +229,11 @@
                     string val = request.AllParams["value"];
                     string datatype = request.AllParams["datatype"];
                     Microsoft.Win32.RegistryKey rk = getKey(key);
+                    if (rk==null)
+                    {
+                        SendData("<p style=\"background-color:#FFEEEE;border-color:#DD0000;border-style:solid;\">"+HtmlPage.HtmlEncode(Languages.getText("keynotfound"))+"</p>"+HtmlPage.docEnd);
+                        return true;
+                    }
 
                     if (request.HttpMethod=="POST")
                     {
@@ -368,7 +378,7 @@
             {
                 object oVal = rk.GetValue(val);
                 Microsoft.Win32.RegistryValueKind rvk = rk.GetValueKind(val);
-                if (rvk == Microsoft.Win32.RegistryValueKind.Binary)
+                if (oVal is byte[])
                 {
                     oVal = BitConverter.ToString((byte[])oVal);
                 } else if (rvk == Microsoft.Win32.RegistryValueKind.DWord)
