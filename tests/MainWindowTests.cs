@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Threading;
 using System.Windows.Forms;
 using RemoteAccess2;
@@ -18,7 +20,7 @@ namespace Tests
 			{
 				Assert.Equal(200, Http.Get("/").Code);
 				IpUtils.getIPInfo();
-				Assert.NotNull(IpUtils.WIFI_IP);
+				Assert.Contains(IpUtils.WIFI_IP, NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address.ToString()));
 				Assert.Contains("http://" + IpUtils.WIFI_IP + ":8081/", program.window.Controls[0].Text);
 			}
 			finally

@@ -3,6 +3,8 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using RemoteAccess2;
@@ -176,6 +178,39 @@ namespace Tests
 				File.Delete(package);
 				File.Delete(package + ".started");
 			}
+		}
+
+		[Fact]
+		public void DownloadCutShortEndsWithAnError()
+		{
+			// The connection closes after 10 of the 100 bytes it announced
+			TcpListener cut = new TcpListener(IPAddress.Loopback, proxyPort);
+			cut.Start();
+			new Thread(delegate() {
+				using (TcpClient client = cut.AcceptTcpClient())
+				{
+					client.GetStream().Read(new byte[4096], 0, 4096);
+					byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n0123456789");
+					client.GetStream().Write(answer, 0, answer.Length);
+				}
+				cut.Stop();
+			}).Start();
+			window = RunningProgram.Show(delegate { return new UpdateWindow(); }, out ui);
+			Exception error = null;
+			Thread download = new Thread(delegate() {
+				try
+				{
+					window.downloadFile("http://www.wifiremote.example/download/?id=16", Path.Combine(data, "package.cab"));
+				}
+				catch (Exception e)
+				{
+					error = e;
+				}
+			});
+			download.IsBackground = true;
+			download.Start();
+			Assert.True(download.Join(10000));
+			Assert.IsType<IOException>(error);
 		}
 
 		[Fact]

@@ -99,7 +99,9 @@ namespace RemoteAccess2
 
                     if (hasParms)
                     {
+                        RegistryKey parent = rkc;
                         rkc = rkc.OpenSubKey("Parms", true);
+                        parent.Close();
                         int hwkey = (int)rkc.GetValue("HTCKeepWifiOnWhenUnattended", -1);
                         if (hwkey == 0)
                         {

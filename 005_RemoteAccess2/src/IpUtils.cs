@@ -39,7 +39,7 @@ namespace RemoteAccess2
           if (ip.Value.cIPAddr > 0)
           {
             ConnMgr.SOCKADDR_STORAGE mstorage = ip.Value.IPAddr;
-            String ipstr = "" + mstorage.b1 + "." + mstorage.b2 + "." + mstorage.b3 + "." + mstorage.b4;
+            String ipstr = new System.Net.IPAddress((uint)mstorage.i32).ToString();   // sockaddr_in: family and port, then the address
             //Wifi-dwType = 2, dwSubtype = 2
 
             if (nextp.Value.dwType == 2 && nextp.Value.dwSubtype == 2)

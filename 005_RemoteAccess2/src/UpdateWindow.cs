@@ -163,30 +163,37 @@ namespace RemoteAccess2
             HttpWebResponse response = request.GetResponse() as HttpWebResponse;
             Stream responseStream = response.GetResponseStream();
             FileStream stream2 = File.Open(filename, FileMode.Create, FileAccess.Write, FileShare.Read);
-            int num = 0;
-            int length = 0;
-            byte[] buffer = new byte[0x1000];
-            if (response.ContentLength == -1L)
+            try
             {
-                throw new Exception("ContentLength == -1");
-            }
-            do
-            {
-                length = responseStream.Read(buffer, 0, buffer.Length);
-                num += length;
-                stream2.Write(buffer, 0, length);
-                if (length == 0)
+                int num = 0;
+                int length = 0;
+                byte[] buffer = new byte[0x1000];
+                if (response.ContentLength == -1L)
                 {
-                    this.Invoke(this.setText, new object[] { "...", Color.Orange });
+                    throw new Exception("ContentLength == -1");
                 }
-                int state = (int) ((((float) num) / ((float) response.ContentLength)) * 100f);
-                this.Invoke(this.pbSetProgress, new object[] { this.pbDl, state });
-                Thread.Sleep(1);
+                do
+                {
+                    length = responseStream.Read(buffer, 0, buffer.Length);
+                    num += length;
+                    stream2.Write(buffer, 0, length);
+                    if (length == 0)
+                    {
+                        this.Invoke(this.setText, new object[] { "...", Color.Orange });
+                        throw new IOException(Languages.getText("connectionerror"));
+                    }
+                    int state = (int) ((((float) num) / ((float) response.ContentLength)) * 100f);
+                    this.Invoke(this.pbSetProgress, new object[] { this.pbDl, state });
+                    Thread.Sleep(1);
+                }
+                while (response.ContentLength > num);
             }
-            while (response.ContentLength > num);
-            stream2.Close();
-            responseStream.Close();
-            response.Close();
+            finally
+            {
+                stream2.Close();
+                responseStream.Close();
+                response.Close();
+            }
         }
 
         private void btnCheckNow_Click(object sender, EventArgs e)

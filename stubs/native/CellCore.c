@@ -1,7 +1,7 @@
 /*
  * Stand-in for the phone's connection manager (CellCore.dll). Connections always succeed;
  * the detailed status reports this machine's IPv4 address (not loopback where another
- * exists) as one Wi-Fi connection, laid out as the program's ConnMgr structures read it.
+ * exists) as one Wi-Fi connection, its address a sockaddr_in as on the phone (family, port, address).
  */
 #include <stdint.h>
 #include <string.h>
@@ -74,12 +74,8 @@ int ConnMgrQueryDetailedStatus(CONNMGR_CONNECTION_DETAILED_STATUS *status, int32
 	adapter[k] = 0;
 	status->szAdapterName = adapter;
 	if (found != NULL) {
-		uint8_t *a = (uint8_t *)&found->sin_addr.s_addr;
 		ipAddr.cIPAddr = 1;
-		ipAddr.IPAddr.b1 = a[0];
-		ipAddr.IPAddr.b2 = a[1];
-		ipAddr.IPAddr.b3 = a[2];
-		ipAddr.IPAddr.b4 = a[3];
+		memcpy(&ipAddr.IPAddr, found, sizeof *found);
 		status->pIPAddr = &ipAddr;
 	}
 	freeifaddrs(list);

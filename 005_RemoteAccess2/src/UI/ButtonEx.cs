@@ -67,7 +67,8 @@ namespace RemoteAccess2.UI {
       drawrect.Y += (int)((drawrect.Height - drawsize.Height) / 2);
       Color fontColor = Color.Gray;
       if (Enabled) fontColor = Color.White;
-      gbuff.DrawString(text, useFont, new SolidBrush(fontColor), drawrect);
+      using (SolidBrush brush = new SolidBrush(fontColor)) gbuff.DrawString(text, useFont, brush, drawrect);
+      useFont.Dispose();
     }
 
     public int fontSize = 10;
