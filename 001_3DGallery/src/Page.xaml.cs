@@ -32,12 +32,12 @@ namespace _3DGallery
 	public partial class MainPage : Page
 	{
 		/// <summary>
-		/// Looks up a localized string by key in the "_3DGallery.Lang" resources, using the current
-		/// UI culture's formatting culture.
+		/// Looks up a localized string by key in the "_3DGallery.Lang" resources, in the current UI
+		/// culture.
 		/// </summary>
 		public string getText(string t)
 		{
-			return rm.GetString(t, System.Globalization.CultureInfo.CurrentCulture);
+			return rm.GetString(t, System.Globalization.CultureInfo.CurrentUICulture);
 		}
 
 		private ResourceManager rm;
@@ -185,6 +185,7 @@ namespace _3DGallery
 						}
 					}
 				}
+				reader.Close();
 				// The "XX" placeholder in the localized text takes the count, so 3 skipped files
 				// put "3" in its place.
 				if (ignoredFiles > 0 & online)
@@ -279,9 +280,9 @@ namespace _3DGallery
 				fileName.Text = "";
 			}
 
-			// A handler is added on every call, so sb_Completed can run more than once per turn;
-			// it checks the clock state first.
+			// The handler is added once; sb_Completed checks the clock state first.
 			transitionComplete = false;
+			sb.Completed -= sb_Completed;
 			sb.Completed += sb_Completed;
 			sb.Begin();
 		}
@@ -375,7 +376,7 @@ namespace _3DGallery
 			String itemUrl = (lbThumbs.SelectedItem as Thumbnail).ThumbnailUri.AbsoluteUri;
 			// Removes the last 8 characters, the length of the query suffix Page_Loaded appends to
 			// online item URLs.
-			itemUrl = itemUrl.Substring(0, itemUrl.Length - 8);
+			if (online) itemUrl = itemUrl.Substring(0, itemUrl.Length - 8);
 			String SIDparam = "";
 			String cookieSid;
 			String[] t;
@@ -441,6 +442,7 @@ namespace _3DGallery
 			sb2.Pause(myEllipse);
 
 			pnl.Visibility = Visibility.Visible;
+			(pnl.Resources["sbPnl"] as Storyboard).Completed -= openPanel_Completed;
 			(pnl.Resources["sbPnl"] as Storyboard).Completed += openPanel_Completed;
 			(pnl.Resources["sbPnl"] as Storyboard).Begin();
 		}
@@ -457,12 +459,14 @@ namespace _3DGallery
 		/// </summary>
 		private void closePanel()
 		{
+			(pnl.Resources["sbPnlOut"] as Storyboard).Completed -= closePanel_Completed;
 			(pnl.Resources["sbPnlOut"] as Storyboard).Completed += closePanel_Completed;
 			(pnl.Resources["sbPnlOut"] as Storyboard).Begin();
 		}
 
 		private void closePanelUpload()
 		{
+			(uploadPnl.Resources["sbUploadPnlOut"] as Storyboard).Completed -= closePanelUpload_Completed;
 			(uploadPnl.Resources["sbUploadPnlOut"] as Storyboard).Completed += closePanelUpload_Completed;
 			(uploadPnl.Resources["sbUploadPnlOut"] as Storyboard).Begin();
 		}
@@ -491,12 +495,12 @@ namespace _3DGallery
 		}
 
 		/// <summary>
-		/// Runs the stored delete or rename action and clears it so a later one-button message
-		/// can't repeat it.
+		/// Runs the stored delete or rename action and clears it so a later one-button message, or
+		/// a second click while the panel fades out, can't repeat it.
 		/// </summary>
 		private void btnMsgbox2_Click(object sender, RoutedEventArgs e)
 		{
-			msgboxButtonYesCallback();
+			if (msgboxButtonYesCallback != null) msgboxButtonYesCallback();
 			msgboxButtonYesCallback = null;
 		}
 
@@ -669,8 +673,8 @@ namespace _3DGallery
 
 				closePanel();
 
-				// Only the label of the first matching thumbnail changes; the caption above the
-				// plane is updated too if it showed the old name.
+				// Only the label and address of the first matching thumbnail change; the caption
+				// above the plane is updated too if it showed the old name.
 				foreach (Thumbnail t in lbThumbs.Items)
 				{
 					if (t.Text == fileToRename)
@@ -681,6 +685,7 @@ namespace _3DGallery
 						}
 
 						t.Text = newName;
+						t.ThumbnailUri = new Uri("pack://siteoforigin:,,,/fs/" + UriEncode(path) + "/" + UriEncode(newName) + (online ? "%3Fw=600" : ""), UriKind.Absolute);
 						break;
 					}
 				}
@@ -810,12 +815,13 @@ namespace _3DGallery
 				// FilterIndex is 1-based, so 3 selects the third filter pair, all files.
 				openFileDialog1.FilterIndex = 3;
 
+				Stream[] streamFiles = null;
 				try
 				{
 					if (openFileDialog1.ShowDialog() == true)
 					{
 						uploading = true;
-						Stream[] streamFiles = openFileDialog1.OpenFiles();
+						streamFiles = openFileDialog1.OpenFiles();
 						mgr = new UploadManager(streamFiles, openFileDialog1.SafeFileNames, this);
 						// The thread is created here but started only after every file has an
 						// entry, since progress reports find entries by file name.
@@ -865,6 +871,9 @@ namespace _3DGallery
 				}
 				catch (Exception exc)
 				{
+					// No upload runs: the files opened so far are closed and the button starts anew
+					if (streamFiles != null) foreach (Stream s in streamFiles) s.Close();
+					uploading = false;
 					showMessage(getText("error"), exc.ToString());
 				}
 			}
@@ -877,6 +886,7 @@ namespace _3DGallery
 			Storyboard sb2 = (Storyboard) myEllipse.Resources["ani"];
 			sb2.Pause(myEllipse);
 			uploadPnl.Visibility = Visibility.Visible;
+			(uploadPnl.Resources["sbUploadPnl"] as Storyboard).Completed -= openPanel_Completed;
 			(uploadPnl.Resources["sbUploadPnl"] as Storyboard).Completed += openPanel_Completed;
 			(uploadPnl.Resources["sbUploadPnl"] as Storyboard).Begin();
 		}

@@ -28,6 +28,7 @@ namespace _3DGallery
 		public Uri ThumbnailUri
 		{
 			get { return thumbnailUri; }
+			set { thumbnailUri = value; }
 		}
 
 		private string text;

@@ -209,8 +209,9 @@ namespace _3DGallery
                 }
             }
 
-            // This line runs after success and after any caught exception, so the uploading flag
-            // is always reset.
+            // These lines run after success and after any caught exception, so every file is closed
+            // and the uploading flag is always reset.
+            foreach (Stream f in files) f.Close();
             mp.uploading = false;
         }
     }
