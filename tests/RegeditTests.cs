@@ -22,6 +22,12 @@ namespace Tests
 			Registry.CurrentUser.DeleteSubKeyTree(keyName, false);
 		}
 
+		// The confirmation page's Yes link
+		static string YesLink(string page)
+		{
+			return Regex.Match(page, "href=\"([^\"]*&confirm=true[^\"]*)\"").Groups[1].Value;
+		}
+
 		[Fact]
 		public void BrowsesRootKeysSubkeysAndValues()
 		{
@@ -90,7 +96,7 @@ namespace Tests
 			string valueUrl = "/regedit/?mode=delete&action=delete&key=HKEY_CURRENT_USER/" + keyName + "&item=v&target=value";
 			string ask = Http.Get(valueUrl, sid).Text;
 			Assert.Contains("Delete this value?", ask);
-			string yes = Regex.Match(ask, "href=\"([^\"]*&confirm=true[^\"]*)\"").Groups[1].Value;
+			string yes = YesLink(ask);
 			Assert.Contains("&item=v&target=value&confirm=true&token=", yes);
 			Assert.Equal("x", Registry.CurrentUser.OpenSubKey(keyName).GetValue("v"));
 
@@ -105,7 +111,7 @@ namespace Tests
 			string keyUrl = "/regedit/?mode=delete&action=delete&key=HKEY_CURRENT_USER/" + keyName + "&item=child&target=key";
 			ask = Http.Get(keyUrl, sid).Text;
 			Assert.Contains("Delete this key and all its subkeys?", ask);
-			Http.Get("/regedit/" + Regex.Match(ask, "href=\"([^\"]*&confirm=true[^\"]*)\"").Groups[1].Value, sid);
+			Http.Get("/regedit/" + YesLink(ask), sid);
 			Assert.Empty(Registry.CurrentUser.OpenSubKey(keyName).GetSubKeyNames());
 		}
 	}
