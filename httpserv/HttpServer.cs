@@ -47,7 +47,7 @@ namespace httpserv
 		private void ReadSettings()
 		{
 			
-			port = (ushort)8081;
+			port = 8081;
 
 			string execPath = Util.AppPath.getAppPath();
 			
@@ -102,20 +102,20 @@ namespace httpserv
 		}
 
 		public delegate bool dlgIpAuth(string ip);
-		private dlgIpAuth d;
+		private dlgIpAuth ipAuthHandler;
 
 		public event dlgIpAuth IpAuth
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { d += value; }
+			add { ipAuthHandler += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { d -= value; }
+			remove { ipAuthHandler -= value; }
 		}
 
 		public bool isAuthorizedIp(string ip)
 		{
 			if (authorizedIPs.Contains(ip)) return true;
-			if (d(ip))
+			if (ipAuthHandler(ip))
 			{
 				authorizedIPs.Add(ip);
 				return true;
@@ -131,19 +131,19 @@ namespace httpserv
 		#region log
 		public delegate void dlgLogChanged(string s);
 
-		private dlgLogChanged e;
+		private dlgLogChanged logChangedHandler;
 		
 		public void WriteLog(int httpcode, string method, string requestedPath, string useragent, string ip)
 		{
-			e(httpcode + "\t" + method + "\t" + requestedPath + "\t" + useragent + "\t" + ip);
+			logChangedHandler(httpcode + "\t" + method + "\t" + requestedPath + "\t" + useragent + "\t" + ip);
 		}
 
 		public event dlgLogChanged logChanged
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { e += value; }
+			add { logChangedHandler += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { e -= value; }
+			remove { logChangedHandler -= value; }
 		}
 
 		#endregion log
@@ -196,7 +196,7 @@ namespace httpserv
 					WriteToEventLog(100,  "Awaiting connection", false);
 					TcpClient tc = lstnSocket.AcceptTcpClient();
 					
-					String s = "" + ((IPEndPoint)tc.Client.RemoteEndPoint).Address.ToString();
+					String s = ((IPEndPoint)tc.Client.RemoteEndPoint).Address.ToString();
 					WriteToEventLog(101, "Connected with " + s, false);
 
 					HttpServerWorker worker = new HttpServerWorker(this, tc);

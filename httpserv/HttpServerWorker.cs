@@ -274,8 +274,8 @@ namespace httpserv.Services {
                 }
                 if (session != null) {
                     resp = new ErrorResponse(this.Request, Response.ResponseType.MOVED_PERMANENTLY);
-                    ((ErrorResponse)resp).newLocation = "/";
-                    ((ErrorResponse)resp).sAuthent = session.sid;
+                    resp.newLocation = "/";
+                    resp.sAuthent = session.sid;
                 }
                 else {
                     // Send back the authent page, but tell it's forbidden
@@ -852,7 +852,6 @@ namespace httpserv
 			if (this.nContentLength != 0 && this.ContentType != null && this.ContentType.Split(';')[0].Trim() == "application/x-www-form-urlencoded")
 			{
                 // Read the rest of the content
-                HttpRequestContent hrc = new HttpRequestContent();
                 MemoryStream postParameters = new MemoryStream();
                 byte[] readBuffer = new byte[4096];
                 int totalRead = 0;
@@ -932,20 +931,6 @@ namespace httpserv
     }
 }
 
-namespace httpserv
-{
-    class HttpRequestContent
-    {
-        public HttpRequestContent()
-        {
-        }
-
-        public void addToContent(byte content)
-        {
-        }
-    }
-}
-
 namespace httpserv {
     public class HtmlPage {
         public static string docStart1 = "<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Strict//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-strict.dtd\">\r\n"+
@@ -967,10 +952,10 @@ namespace httpserv {
 
             public string id;
             public MenuItem(string text, string url, string image, string id) {
-                this.text = (text);
-                this.url = (url);
-                this.image = (image);
-                this.id = (id);
+                this.text = text;
+                this.url = url;
+                this.image = image;
+                this.id = id;
             }
         }
 

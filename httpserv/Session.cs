@@ -18,9 +18,7 @@ namespace httpserv
 		
 		protected Session openSession(User user, string IP)
 		{
-			string sid = "";
-			
-			sid = Guid.NewGuid().ToString().Replace("-", "");
+			string sid = Guid.NewGuid().ToString().Replace("-", "");
 			Session session = new Session(sid, IP, user);
 			lock(sessionList)
 			{
@@ -35,8 +33,7 @@ namespace httpserv
 			if (u == null) return null;
 			if (!u.isPasswordValid(password)) return null;
 
-			Session s = openSession(u, IP);
-			return s;			
+			return openSession(u, IP);
 		}
 
 		public void cleanUp()
