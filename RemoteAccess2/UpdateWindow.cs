@@ -59,7 +59,7 @@ namespace RemoteAccess2
 
         private void checkUpdate()
         {
-            bool flag = false;
+            bool showStatus = false;
             ConnMgr mgr = new ConnMgr();
             try
             {
@@ -73,20 +73,20 @@ namespace RemoteAccess2
                 }
                 this.Invoke(this.setText, new object[] { Languages.getText("pleasewait"), Color.Gray });
                 string twoLetterISOLanguageName = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
-                string text2 = Languages.getText("TRANSLATIONREVISION");
-                string str3 = "0";
-                if (text2 != "TRANSLATIONREVISION")
+                string revisionText = Languages.getText("TRANSLATIONREVISION");
+                string langRevision = "0";
+                if (revisionText != "TRANSLATIONREVISION")
                 {
-                    str3 = text2;
+                    langRevision = revisionText;
                 }
-                string requestUriString = "http://www.wifiremote.example/updates/?product=wifiremoteaccess&version=" + Settings.VERSION + "&lang=" + twoLetterISOLanguageName + "&langrevision=" + str3;
+                string requestUriString = "http://www.wifiremote.example/updates/?product=wifiremoteaccess&version=" + Settings.VERSION + "&lang=" + twoLetterISOLanguageName + "&langrevision=" + langRevision;
                 HttpWebRequest request = WebRequest.Create(requestUriString) as HttpWebRequest;
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 StreamReader reader = new StreamReader(response.GetResponseStream());
-                string text = reader.ReadToEnd();
+                string translationAnswer = reader.ReadToEnd();
                 reader.Close();
                 response.Close();
-                if ((text != "NOT FOUND") && (MessageBox.Show(text, "", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes))
+                if ((translationAnswer != "NOT FOUND") && (MessageBox.Show(translationAnswer, "", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes))
                 {
                     string url = "http://www.wifiremote.example/download/wrm/?lang=" + twoLetterISOLanguageName;
                     this.filename = AppPath.getAppPath().Replace('/', '\\') + @"\res\languages\" + twoLetterISOLanguageName;
@@ -94,34 +94,34 @@ namespace RemoteAccess2
                     this.Invoke(this.pbSetProgress, new object[] { this.pbDl, -1 });
                     MessageBox.Show("Please restart the application to apply this change");
                 }
-                HttpWebRequest request2 = WebRequest.Create("http://www.wifiremote.example/updates/?product=wifiremoteaccess&version=" + Settings.VERSION) as HttpWebRequest;
-                HttpWebResponse response2 = request2.GetResponse() as HttpWebResponse;
-                StreamReader reader2 = new StreamReader(response2.GetResponseStream());
-                string str5 = reader2.ReadToEnd();
-                reader2.Close();
-                response2.Close();
-                Color black = Color.Black;
-                switch (str5)
+                HttpWebRequest versionRequest = WebRequest.Create("http://www.wifiremote.example/updates/?product=wifiremoteaccess&version=" + Settings.VERSION) as HttpWebRequest;
+                HttpWebResponse versionResponse = versionRequest.GetResponse() as HttpWebResponse;
+                StreamReader versionReader = new StreamReader(versionResponse.GetResponseStream());
+                string versionAnswer = versionReader.ReadToEnd();
+                versionReader.Close();
+                versionResponse.Close();
+                Color statusColor = Color.Black;
+                switch (versionAnswer)
                 {
                     case "OK":
-                        str5 = Languages.getText("updatenone");
-                        black = Color.Green;
-                        flag = true;
+                        versionAnswer = Languages.getText("updatenone");
+                        statusColor = Color.Green;
+                        showStatus = true;
                         break;
 
                     case "MARKETPLACE":
-                        str5 = Languages.getText("updatemarketplace");
-                        black = Color.Blue;
-                        flag = true;
+                        versionAnswer = Languages.getText("updatemarketplace");
+                        statusColor = Color.Blue;
+                        showStatus = true;
                         break;
 
                     default:
                         if (MessageBox.Show(Languages.getText("installupdate").Replace(@"\n", "\n"), "", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                         {
-                            this.Invoke(this.setText, new object[] { Languages.getText("downloadingupdate"), black });
-                            string str6 = "http://www.wifiremote.example/download/?id=16";
+                            this.Invoke(this.setText, new object[] { Languages.getText("downloadingupdate"), statusColor });
+                            string packageUrl = "http://www.wifiremote.example/download/?id=16";
                             this.filename = AppPath.getAppPath().Replace('/', '\\') + @"\WIFI_Remote_Access.cab";
-                            this.downloadFile(str6, this.filename);
+                            this.downloadFile(packageUrl, this.filename);
                             this.update = true;
                         }
                         this.t = null; // closing must not abort this thread, whose abort handler would clear update
@@ -130,9 +130,9 @@ namespace RemoteAccess2
                         }));
                         break;
                 }
-                if (flag)
+                if (showStatus)
                 {
-                    this.Invoke(this.setText, new object[] { str5, black });
+                    this.Invoke(this.setText, new object[] { versionAnswer, statusColor });
                     this.Invoke(this.btnSetEnabled, new object[] { this.btnCheckLater, true });
                 }
             }
@@ -162,35 +162,35 @@ namespace RemoteAccess2
             HttpWebRequest request = (HttpWebRequest) WebRequest.Create(downloadUrl);
             HttpWebResponse response = request.GetResponse() as HttpWebResponse;
             Stream responseStream = response.GetResponseStream();
-            FileStream stream2 = File.Open(filename, FileMode.Create, FileAccess.Write, FileShare.Read);
+            FileStream fileStream = File.Open(filename, FileMode.Create, FileAccess.Write, FileShare.Read);
             try
             {
-                int num = 0;
-                int length = 0;
-                byte[] buffer = new byte[0x1000];
+                int totalRead = 0;
+                int read = 0;
+                byte[] buffer = new byte[4096];
                 if (response.ContentLength == -1L)
                 {
                     throw new Exception("ContentLength == -1");
                 }
                 do
                 {
-                    length = responseStream.Read(buffer, 0, buffer.Length);
-                    num += length;
-                    stream2.Write(buffer, 0, length);
-                    if (length == 0)
+                    read = responseStream.Read(buffer, 0, buffer.Length);
+                    totalRead += read;
+                    fileStream.Write(buffer, 0, read);
+                    if (read == 0)
                     {
                         this.Invoke(this.setText, new object[] { "...", Color.Orange });
                         throw new IOException(Languages.getText("connectionerror"));
                     }
-                    int state = (int) ((((float) num) / ((float) response.ContentLength)) * 100f);
+                    int state = (int) ((float) totalRead / response.ContentLength * 100f);
                     this.Invoke(this.pbSetProgress, new object[] { this.pbDl, state });
                     Thread.Sleep(1);
                 }
-                while (response.ContentLength > num);
+                while (response.ContentLength > totalRead);
             }
             finally
             {
-                stream2.Close();
+                fileStream.Close();
                 responseStream.Close();
                 response.Close();
             }
@@ -247,55 +247,55 @@ namespace RemoteAccess2
             this.lbStatus = new TextBox();
             base.SuspendLayout();
             this.panel1.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            this.panel1.BackColor = Color.FromArgb(0x31, 0x97, 200);
-            this.panel1.Location = new Point(3, 0x19);
+            this.panel1.BackColor = Color.FromArgb(49, 151, 200);
+            this.panel1.Location = new Point(3, 25);
             this.panel1.Name = "panel1";
             this.panel1.Size = new Size(220, 2);
             this.lbTitle.Font = new Font("Tahoma", 11f, FontStyle.Bold);
-            this.lbTitle.ForeColor = Color.FromArgb(0x31, 0x97, 200);
+            this.lbTitle.ForeColor = Color.FromArgb(49, 151, 200);
             this.lbTitle.Location = new Point(3, 5);
             this.lbTitle.Name = "lbTitle";
-            this.lbTitle.Size = new Size(0xd9, 20);
+            this.lbTitle.Size = new Size(217, 20);
             this.lbTitle.Text = "*";
-            this.btnCheckNow.BackColor = Color.FromArgb(0x29, 0x81, 0xc0);
+            this.btnCheckNow.BackColor = Color.FromArgb(41, 129, 192);
             this.btnCheckNow.ForeColor = Color.White;
-            this.btnCheckNow.Location = new Point(0x83, 0xaf);
+            this.btnCheckNow.Location = new Point(131, 175);
             this.btnCheckNow.Name = "btnCheckNow";
-            this.btnCheckNow.Size = new Size(0x5f, 0x2d);
+            this.btnCheckNow.Size = new Size(95, 45);
             this.btnCheckNow.TabIndex = 4;
             this.btnCheckNow.Text = "*";
             this.btnCheckNow.Click += new EventHandler(this.btnCheckNow_Click);
-            this.btnCheckLater.BackColor = Color.FromArgb(0x29, 0x81, 0xc0);
+            this.btnCheckLater.BackColor = Color.FromArgb(41, 129, 192);
             this.btnCheckLater.ForeColor = Color.White;
-            this.btnCheckLater.Location = new Point(0x83, 0xe2);
+            this.btnCheckLater.Location = new Point(131, 226);
             this.btnCheckLater.Name = "btnCheckLater";
-            this.btnCheckLater.Size = new Size(0x5f, 0x22);
+            this.btnCheckLater.Size = new Size(95, 34);
             this.btnCheckLater.TabIndex = 5;
             this.btnCheckLater.Text = "*";
             this.btnCheckLater.Click += new EventHandler(this.btnCheckLater_Click);
             this.lbMsg.ForeColor = Color.Black;
-            this.lbMsg.Location = new Point(4, 0x22);
+            this.lbMsg.Location = new Point(4, 34);
             this.lbMsg.Name = "lbMsg";
-            this.lbMsg.Size = new Size(220, 0x89);
+            this.lbMsg.Size = new Size(220, 137);
             this.lbMsg.Text = "*";
-            this.pbDl.Location = new Point(4, 0x10b);
+            this.pbDl.Location = new Point(4, 267);
             this.pbDl.Name = "pbDl";
             this.pbDl.Size = new Size(220, 20);
             this.pbDl.Visible = false;
-            this.lbStatus.BackColor = Color.FromArgb(0xf1, 0xf7, 250);
+            this.lbStatus.BackColor = Color.FromArgb(241, 247, 250);
             this.lbStatus.BorderStyle = BorderStyle.None;
-            this.lbStatus.Location = new Point(4, 0xaf);
+            this.lbStatus.Location = new Point(4, 175);
             this.lbStatus.Multiline = true;
             this.lbStatus.Name = "lbStatus";
             this.lbStatus.ReadOnly = true;
             this.lbStatus.ScrollBars = ScrollBars.Vertical;
-            this.lbStatus.Size = new Size(0x79, 0x55);
+            this.lbStatus.Size = new Size(121, 85);
             this.lbStatus.TabIndex = 8;
             this.AutoScaleDimensions = new SizeF(96f, 96f);
             this.AutoScaleMode = AutoScaleMode.Dpi;
             this.AutoScroll = true;
-            this.BackColor = Color.FromArgb(0xf1, 0xf7, 250);
-            base.ClientSize = new Size(240, 0x10c);
+            this.BackColor = Color.FromArgb(241, 247, 250);
+            base.ClientSize = new Size(240, 268);
             base.Controls.Add(this.lbStatus);
             base.Controls.Add(this.pbDl);
             base.Controls.Add(this.lbMsg);
