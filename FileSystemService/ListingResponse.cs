@@ -698,7 +698,7 @@ namespace FileSystemService
             }
             long freeSpace = 0;
             long totalSpace = 0;
-            long freeSpace2 = 0;
+            long totalFreeSpace = 0;
             foreach (DirectoryInfo dir in startFolder.GetDirectories())
             {
                 try
@@ -706,16 +706,16 @@ namespace FileSystemService
                     if ((dir.Attributes & (FileAttributes.Directory | FileAttributes.Temporary)) == (FileAttributes.Directory | FileAttributes.Temporary))
                     {
                         String path = dir.FullName;
-                        PlatformAPI.GetDiskFreeSpaceEx(path, ref freeSpace, ref totalSpace, ref freeSpace2);
-                        float freeSpaceMB = (float)(totalSpace / 1048576L);
-                        float usedSpaceMB = (float)((totalSpace - freeSpace2) / 1048576L);
-                        int usedSpacePercent = (int)((usedSpaceMB / freeSpaceMB) * 100.0f);
+                        PlatformAPI.GetDiskFreeSpaceEx(path, ref freeSpace, ref totalSpace, ref totalFreeSpace);
+                        float totalSpaceMB = totalSpace / 1048576L;
+                        float usedSpaceMB = (totalSpace - totalFreeSpace) / 1048576L;
+                        int usedSpacePercent = (int)((usedSpaceMB / totalSpaceMB) * 100.0f);
                         SendData("\n<tr><td style=\"width:200px;\"><a href=\"My Device"+HtmlPage.UriEncode(dir.FullName.Replace('\\','/'))+"/\">");
                         htmlImage("/img/memorycard.png", 32, 32);
                         SendData(HtmlPage.HtmlEncode(dir.Name) + "</a></td>");
                         SendData("\n<td>");
                         showProgressBar(usedSpacePercent);
-                        SendData("" + (freeSpace2 / 1048576L) + " " + Languages.getText("mbremaining") + " " + Languages.getText("of") + " " + (totalSpace / 1048576L) + " " + Languages.getText("mb") + " </td></tr>");
+                        SendData("" + (totalFreeSpace / 1048576L) + " " + Languages.getText("mbremaining") + " " + Languages.getText("of") + " " + (totalSpace / 1048576L) + " " + Languages.getText("mb") + " </td></tr>");
                     }
                 }
                 catch (System.Exception) { }
@@ -723,16 +723,16 @@ namespace FileSystemService
             SendData("\n</table><br><br><h3>" + HtmlPage.HtmlEncode(Languages.getText("browsefs")) + " :</h3><table border=\"0\" width=\"100%\">");
             try
             {
-                PlatformAPI.GetDiskFreeSpaceEx("\\", ref freeSpace, ref totalSpace, ref freeSpace2);
-                float totalSpaceMB = (float)(totalSpace / 1048576L);
-                float usedSpaceMB = (float)((totalSpace - freeSpace2) / 1048576L);
+                PlatformAPI.GetDiskFreeSpaceEx("\\", ref freeSpace, ref totalSpace, ref totalFreeSpace);
+                float totalSpaceMB = totalSpace / 1048576L;
+                float usedSpaceMB = (totalSpace - totalFreeSpace) / 1048576L;
                 int usedSpacePercent = (int)((usedSpaceMB / totalSpaceMB) * 100.0f);
                 SendData("\n<tr><td style=\"width:200px;\"><a href=\"My Device/\">");
                 htmlImage("/img/device.png", 32, 32);
                 SendData(myDevice + "</a></td>");
                 SendData("\n<td>");
                 showProgressBar(usedSpacePercent);
-                SendData("" + (freeSpace2 / 1048576L) + " " + Languages.getText("mbremaining") + " " + Languages.getText("of") + " " + (totalSpace / 1048576L) + " " + Languages.getText("mb") + " </td></tr></tr></table>");
+                SendData("" + (totalFreeSpace / 1048576L) + " " + Languages.getText("mbremaining") + " " + Languages.getText("of") + " " + (totalSpace / 1048576L) + " " + Languages.getText("mb") + " </td></tr></tr></table>");
             }
             catch (System.Exception) { }
 
