@@ -62,15 +62,15 @@
                         {
                             string item = Request.AllParams["item"];  // a key or a registry value name
 
-                            Microsoft.Win32.RegistryKey rkDelet = RegeditResponse.getKey(key);
+                            Microsoft.Win32.RegistryKey rkDelete = RegeditResponse.getKey(key);
                             if (target=="key")
                             {
-                                rkDelet.DeleteSubKeyTree(item);
+                                rkDelete.DeleteSubKeyTree(item);
                             }else
                             {
-                                rkDelet.DeleteValue(item);
+                                rkDelete.DeleteValue(item);
                             }
-                            rkDelet.Close();
+                            rkDelete.Close();
                         }
 
                         if (confirm=="true")
