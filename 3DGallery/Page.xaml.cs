@@ -213,8 +213,8 @@ namespace _3DGallery
 			}
 
 			// The pulsing ellipse starts whether or not the folder loaded.
-			Storyboard sb2 = (Storyboard) myEllipse.Resources["ani"];
-			sb2.Begin(myEllipse, true);
+			Storyboard pulse = (Storyboard) myEllipse.Resources["ani"];
+			pulse.Begin(myEllipse, true);
 		}
 
 		private void lbThumbs_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -234,8 +234,8 @@ namespace _3DGallery
 		/// </summary>
 		public void changeSelection()
 		{
-			Storyboard sb2 = (Storyboard) myEllipse.Resources["ani"];
-			sb2.Pause(myEllipse);
+			Storyboard pulse = (Storyboard) myEllipse.Resources["ani"];
+			pulse.Pause(myEllipse);
 
 			// Restarting the turn puts the angle back at 0, showing the front face, so the front
 			// must first hold the image the back was showing or the old picture would flash.
@@ -296,8 +296,8 @@ namespace _3DGallery
 			if (sb.GetCurrentState() == ClockState.Active)
 				return;
 
-			Storyboard sb2 = (Storyboard) myEllipse.Resources["ani"];
-			sb2.Resume(myEllipse);
+			Storyboard pulse = (Storyboard) myEllipse.Resources["ani"];
+			pulse.Resume(myEllipse);
 		}
 
 		/// <summary>
@@ -438,8 +438,8 @@ namespace _3DGallery
 		{
 			// The ellipse pulse pauses while the panel fades in and resumes in
 			// openPanel_Completed.
-			Storyboard sb2 = (Storyboard) myEllipse.Resources["ani"];
-			sb2.Pause(myEllipse);
+			Storyboard pulse = (Storyboard) myEllipse.Resources["ani"];
+			pulse.Pause(myEllipse);
 
 			pnl.Visibility = Visibility.Visible;
 			(pnl.Resources["sbPnl"] as Storyboard).Completed -= openPanel_Completed;
@@ -449,8 +449,8 @@ namespace _3DGallery
 
 		private void openPanel_Completed(object sender, EventArgs e)
 		{
-			Storyboard sb2 = (Storyboard) myEllipse.Resources["ani"];
-			sb2.Resume(myEllipse);
+			Storyboard pulse = (Storyboard) myEllipse.Resources["ani"];
+			pulse.Resume(myEllipse);
 		}
 
 		/// <summary>
@@ -883,8 +883,8 @@ namespace _3DGallery
 		private void showUploadPanel()
 		{
 			// The ellipse pulse pauses during the fade-in; openPanel_Completed resumes it.
-			Storyboard sb2 = (Storyboard) myEllipse.Resources["ani"];
-			sb2.Pause(myEllipse);
+			Storyboard pulse = (Storyboard) myEllipse.Resources["ani"];
+			pulse.Pause(myEllipse);
 			uploadPnl.Visibility = Visibility.Visible;
 			(uploadPnl.Resources["sbUploadPnl"] as Storyboard).Completed -= openPanel_Completed;
 			(uploadPnl.Resources["sbUploadPnl"] as Storyboard).Completed += openPanel_Completed;
@@ -907,8 +907,7 @@ namespace _3DGallery
 		//***********************************
 		private void Page_SizeChanged(object sender, SizeChangedEventArgs e)
 		{
-			Size s = vp.RenderSize;
-			var width = s.Width;
+			var width = vp.RenderSize.Width;
 			var height = vp.RenderSize.Height;
 
 			// a and b are the viewport's width and height divided by its diagonal and scaled by
