@@ -118,12 +118,12 @@ namespace httpserv
 
 							if (state % 2 == 0)
 							{
-								if (chr == (int)'\r') state++;
+								if (chr == '\r') state++;
 								else state = 0;
 							}
 							else
 							{
-								if (chr == (int)'\n') state++;
+								if (chr == '\n') state++;
 								else state = 0;
 							}
 							request.ms.WriteByte((byte)chr);
