@@ -38,17 +38,17 @@ namespace FileSystemService
 
             String[] pathvars = Request.sRequestedPath.Split('/');
             int start = 2;
-            sLogicalPath = "";
+            sPhysicalPath = "";
             for (int i = start; i < pathvars.Length; i++)
             {
                 if (pathvars[i] != "")
                 {
-                    sLogicalPath += pathvars[i] + '/';
+                    sPhysicalPath += pathvars[i] + '/';
                 }
             }
-            if (sLogicalPath.StartsWith("My Device"))
+            if (sPhysicalPath.StartsWith("My Device"))
             {
-                sLogicalPath = sLogicalPath.Substring("My Device".Length);
+                sPhysicalPath = sPhysicalPath.Substring("My Device".Length);
             }
             if (pathvars[1] == "xml")
             {
@@ -60,7 +60,7 @@ namespace FileSystemService
             }
             if (isUploadingFile)
             {
-                MultipartFormData data = new MultipartFormData(Request, sLogicalPath);
+                MultipartFormData data = new MultipartFormData(Request, sPhysicalPath);
                 if (Request.ContentLength > 0)
                 {
                     try
@@ -90,15 +90,15 @@ namespace FileSystemService
             }
             else
             {
-                if (sLogicalPath == null)
+                if (sPhysicalPath == null)
                 {
                     Response r = new ErrorResponse(Request, Response.ResponseType.MOVED_TEMPORARILY);
                     r.newLocation = Request.sRequestedPath + "/";
                     return this.sendResponse(r);
                 }
-                sLogicalPath = sLogicalPath.Replace('/', '\\');
-                if (sLogicalPath.IndexOf("..") != -1)
-                    throw new Exception(sLogicalPath);
+                sPhysicalPath = sPhysicalPath.Replace('/', '\\');
+                if (sPhysicalPath.IndexOf("..") != -1)
+                    throw new Exception(sPhysicalPath);
 
                 /*
                  * Action
@@ -111,14 +111,14 @@ namespace FileSystemService
                     {
                         if (sAction == "createfolder")
                         {
-                            String path = sLogicalPath + CheckItemName(Request.AllParams["foldername"]);
+                            String path = sPhysicalPath + CheckItemName(Request.AllParams["foldername"]);
                             System.IO.Directory.CreateDirectory(path);
                         }
                         else if (sAction == "delete")
                         {
                             if (sConfirm == "true")
                             {
-                                String path = sLogicalPath + CheckItemName(Request.AllParams["item"]);
+                                String path = sPhysicalPath + CheckItemName(Request.AllParams["item"]);
                                 if (System.IO.File.Exists(path))
                                 {
                                     System.IO.File.Delete(path);
@@ -131,8 +131,8 @@ namespace FileSystemService
                         }
                         else if (sAction == "rename" && sConfirm == "true")
                         {
-                            String path = sLogicalPath + CheckItemName(Request.AllParams["item"]);
-                            String newpath = sLogicalPath + CheckItemName(Request.AllParams["itemname"]);
+                            String path = sPhysicalPath + CheckItemName(Request.AllParams["item"]);
+                            String newpath = sPhysicalPath + CheckItemName(Request.AllParams["itemname"]);
                             if (path != newpath)
                             {
                                 System.IO.Directory.Move(path, newpath);
@@ -154,9 +154,9 @@ namespace FileSystemService
                     }
                 }
 
-                if (System.IO.File.Exists(sLogicalPath.TrimEnd('\\')))
+                if (System.IO.File.Exists(sPhysicalPath.TrimEnd('\\')))
                 {
-                    System.IO.FileInfo info_file = new System.IO.FileInfo(sLogicalPath.TrimEnd('\\'));
+                    System.IO.FileInfo info_file = new System.IO.FileInfo(sPhysicalPath.TrimEnd('\\'));
                     String sPath = info_file.FullName;
                     sPath = (new System.Uri(sPath)).AbsolutePath;
 
@@ -166,12 +166,12 @@ namespace FileSystemService
                         int h = w;
                         if (Request.GetParams.ContainsKey("h"))
                             h = Int32.Parse(Request.GetParams["h"]);
-                        ThumbnailResponse response = new ThumbnailResponse(Request, sLogicalPath, w, h);
+                        ThumbnailResponse response = new ThumbnailResponse(Request, sPhysicalPath, w, h);
                         return this.sendResponse(response);
                     }
                     else
                     {
-                        FileResponse response = new FileResponse(Request, sLogicalPath);
+                        FileResponse response = new FileResponse(Request, sPhysicalPath);
                         response.sDateModified = Request.sIfModified;
                         if (Request.AllParams["mode"] == "download" || httpserv.Utils.FileTypes.GetMimeType(info_file.Extension) == "application/octet-stream")
                         {
@@ -181,18 +181,18 @@ namespace FileSystemService
                         return this.sendResponse(response);
                     }
                 }
-                else if (System.IO.Directory.Exists(sLogicalPath) || sLogicalPath == "")
+                else if (System.IO.Directory.Exists(sPhysicalPath) || sPhysicalPath == "")
                 {
                     if (Request.sRequestedPath.EndsWith("/") || pathvars[1] == "xml")
                     {
                         Response response;
                         if (responseXml)
                         {
-                            response = new XmlListingResponse(Request, sLogicalPath, Request.sRequestedPath);
+                            response = new XmlListingResponse(Request, sPhysicalPath, Request.sRequestedPath);
                         }
                         else
                         {
-                            response = new ListingResponse(Request, sLogicalPath, Request.sRequestedPath);
+                            response = new ListingResponse(Request, sPhysicalPath, Request.sRequestedPath);
                         }
                         return this.sendResponse(response);
                     }
@@ -220,6 +220,6 @@ namespace FileSystemService
 
         private bool responseXml;
         private bool isUploadingFile;
-        private String sLogicalPath;
+        private String sPhysicalPath;
     }
 }
